@@ -1,0 +1,8 @@
+namespace ClickShare.Crypto
+{
+    internal enum AllocMethod
+    {
+        HGlobal,
+        CoTaskMem
+    };
+}

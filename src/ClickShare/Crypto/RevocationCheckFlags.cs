@@ -1,0 +1,8 @@
+namespace ClickShare.Crypto
+{
+    internal enum RevocationCheckFlags
+    {
+        None = 0,
+        WholeChain
+    };
+}

@@ -1,0 +1,90 @@
+using log4net;
+using System;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
+
+namespace ClickShare.Crypto
+{
+    internal static class TlsTools
+    {
+        private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        public static bool IsValidateMelvorixCertificate(string address)
+        {
+            Uri uri = null;
+            if (!Uri.TryCreate(address, UriKind.Absolute, out uri))
+            {
+                return false;
+            }
+
+            if (uri.Scheme != Uri.UriSchemeHttps)
+            {
+                return false;
+            }
+
+            Uri proxy = null;
+            using (WebClient client = new WebClient())
+            {
+                proxy = client.Proxy.GetProxy(uri);
+            }
+
+            TcpClient client2;
+            try
+            {
+                if (proxy == null)
+                {
+                    client2 = new TcpClient(uri.Host, uri.Port);
+                    Log.Info("Connect to update URL: " + uri.Host);
+                }
+                else
+                {
+                    client2 = new TcpClient(proxy.DnsSafeHost, proxy.Port);
+                    Log.Info("Connect to default proxy URL: " + proxy.DnsSafeHost);
+                }
+            }
+            catch (SocketException e)
+            {
+                Log.Error("Connect to " + uri.Host + " Failed: " + e.Message);
+                return false;
+            }
+
+            var sslStream = new SslStream(client2.GetStream(), false, validateServerCertificate);
+            try
+            {
+                sslStream.AuthenticateAsClient(uri.Host);
+            }
+            catch (Exception)
+            {
+                client2.Close();
+                return false;
+            }
+
+            client2.Close();
+            return true;
+        }
+
+        public static bool validateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        {
+            if (sslPolicyErrors != SslPolicyErrors.None)
+            {
+                return false;
+            }
+
+            var certArray = certificate.Subject.Split(',');
+            foreach (var i in certArray)
+            {
+                var e = i.Trim();
+                var tag = e.Substring(0, e.IndexOf('='));
+                if (tag == "CN" && !i.EndsWith(".melvorix.cloud") && !i.EndsWith(".melvorix.com"))
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace ClickShare.Crypto
+{
+    internal enum UiChoice
+    {
+        All = 1,
+        NoUI,
+        NoBad,
+        NoGood
+    }
+}

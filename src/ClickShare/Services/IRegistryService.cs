@@ -1,0 +1,9 @@
+namespace ClickShare.Services
+{
+    public interface IRegistryService
+    {
+        void SetClickOnceUninstallIcon();
+
+        void SetSquirrelUninstallIcon();
+    }
+}
