@@ -18,7 +18,7 @@ namespace ClickShare
     /// <summary>
     /// Entry point for the Melvorix ClickShare update client
     /// </summary>
-    class Program
+    partial class Program
     {
         private static readonly string nativeExeName = "clickshare_native.exe";
         private static readonly string nativeProcessName = Path.GetFileNameWithoutExtension(nativeExeName);
@@ -139,6 +139,8 @@ namespace ClickShare
                         }
                         else
                         {
+                            KillExistingPresentSense();
+
                             using (var hk = Registry.LocalMachine.OpenSubKey(@"Software\Melvorix\ClickShare Installer"))
                             {
                                 if (hk.IsMsiInstalledSilent() && InstallHelper.IsFirstRun)
@@ -346,7 +348,7 @@ namespace ClickShare
             string webComponentDir = "";
 
             // Check the the native app path is updated (App is reinstalled or first install)
-            UpdateManagerExtensions.ReadRegistryNativeAppPath(out lastNativeAppPathAtRegistry, out nativeAppPathAtRegistry);
+            UpdateManagerExtensions.ReadRegistryNativeAppPath(ref lastNativeAppPathAtRegistry, ref nativeAppPathAtRegistry);
 
             if (string.IsNullOrEmpty(nativeAppPathAtRegistry))
             {

@@ -5,6 +5,17 @@ using System.Runtime.InteropServices;
 
 namespace TaskScheduler
 {
+    [ComImport, Guid("85DF5081-1B24-4F32-878A-D9D14DF4CB77"), DefaultMember("Item")]
+    public interface ITriggerCollection : IEnumerable
+    {
+        /// <summary>Creates a new trigger for the task.</summary>
+        /// <param name="Type">A _TASK_TRIGGER_TYPE2 constant that specifies the type of trigger to create.</param>
+        /// <returns>An ITrigger interface for the new trigger.</returns>
+        [return: MarshalAs(UnmanagedType.Interface)]
+        [DispId(2), MethodImpl(MethodImplOptions.InternalCall)]
+        ITrigger Create([In] _TASK_TRIGGER_TYPE2 Type);
+    }
+
     [ComImport, Guid("F5BC8FC5-536D-4F77-B852-FBC1356FDEB6")]
     public interface ITaskDefinition
     {

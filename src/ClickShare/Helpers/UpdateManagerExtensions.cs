@@ -299,7 +299,7 @@ namespace ClickShare.Helpers
         // Read these two values.
         //  LastNativeAppPath: The path of the previous run executable.
         //  NativeAppPath: If this value exist, it is the executable to run with priority. It is used just for debug purpose.
-        private static void ReadRegistryNativeAppPath(ref string pathLastNativeApp, ref string pathInstallNativeApp)
+        public static void ReadRegistryNativeAppPath(ref string pathLastNativeApp, ref string pathInstallNativeApp)
         {
             using (var key = OpenClickShareInstallerRegistryKey(false))
             {
@@ -318,6 +318,37 @@ namespace ClickShare.Helpers
                         Log.Debug(pathInstallNativeApp + " has illegal characters.");
                         pathInstallNativeApp = "";
                     }
+                }
+            }
+        }
+
+        // Copy the extracted WebComponent folder beside the last native app to beside the new one, overwriting what is there.
+        public static void UpdateWebComponent(string lastNativeAppPath, string nativeAppPath)
+        {
+            var sourceDir = Path.Combine(Path.GetDirectoryName(lastNativeAppPath), "WebComponent");
+            var targetDir = Path.Combine(Path.GetDirectoryName(nativeAppPath), "WebComponent");
+            foreach (var file in Directory.GetFiles(sourceDir, "*", SearchOption.AllDirectories))
+            {
+                var target = targetDir + file.Substring(sourceDir.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target, true);
+            }
+            Log.Info("Web component copied from " + sourceDir + " to " + targetDir);
+        }
+
+        // Copy the CalendarIntegration value that the MSI leaves in HKLM to the client app's settings in HKCU.
+        public static void CalendarIntegrationRegistryKeyUpdate()
+        {
+            using (var installer = OpenClickShareInstallerAllusersRegistryKey(false))
+            {
+                var value = installer?.GetValue("CalendarIntegration");
+                if (value == null)
+                {
+                    return;
+                }
+                using (var client = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Melvorix\ClickShare Client", true))
+                {
+                    client.SetValue("CalendarIntegration", value, installer.GetValueKind("CalendarIntegration"));
                 }
             }
         }
@@ -724,7 +755,7 @@ namespace ClickShare.Helpers
         }
 
         // Since the shortcuts are written one after another, an error state may occur if one is successful but the subsequent one fails.
-        public static void CreateShortcutForClickShareClient(this UpdateManager updateManager, string exeName, ShortcutLocation locations, bool updateOnly)
+        public static void CreateShortcutForClickShareClient(this UpdateManager updateManager, string exeName, bool updateOnly)
         {
             foreach(ShortcutLocation shortcutLocation in (ShortcutLocation[])Enum.GetValues(typeof(ShortcutLocation)))
             {

@@ -1,9 +1,0 @@
-namespace BeamCommon.Helpers
-{
-    public static class RegistryKeyNames
-    {
-        public static readonly string EnableAdal = "EnableADAL";
-
-        public static readonly string UiSuppressionMode = "UISuppressionMode";
-    }
-}
