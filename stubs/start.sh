@@ -1,0 +1,14 @@
+#!/bin/bash
+# Starts the installed program with its arguments. When the root (CLICKSHARE_ROOT, default build/root)
+# holds no release yet, publishes release 1.0.0 of the build and installs it first; starts the feed proxy.
+set -euo pipefail
+source "$(dirname "$0")/env.sh"
+ROOT="${CLICKSHARE_ROOT:-$BUILD/root}"
+start_feed
+if ! ls -d "$ROOT"/app-* >/dev/null 2>&1; then
+    [ -f "$FEED_ROOT/feed.example/clickshare/release/ClickShare-1.0.0-full.nupkg" ] || "$STUBS/publish.sh" 1.0.0
+    "$STUBS/install.sh" "$ROOT" 1.0.0
+fi
+windows_keys
+cd "$(ls -d "$ROOT"/app-* | sort -V | tail -1)"
+exec mono ClickShare.exe "$@"
