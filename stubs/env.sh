@@ -9,7 +9,6 @@ export MONO_IOMAP=all
 export LD_PRELOAD="$BUILD/win32/libkernel32.so"
 export LD_LIBRARY_PATH="$BUILD/win32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export PATH="$STUBS/win32:$PATH"
-export http_proxy="http://127.0.0.1:$FEED_PORT"
 
 # Windows always has these keys; Mono's registry starts empty, so make them as the host's own state.
 windows_keys() {
@@ -22,7 +21,8 @@ feed_running() { (exec 3<>"/dev/tcp/127.0.0.1/$FEED_PORT") 2>/dev/null; }
 start_feed() {
     feed_running && return
     mkdir -p "$FEED_ROOT"
-    nohup python3 "$STUBS/feed/feed.py" "$FEED_ROOT" "$FEED_PORT" "$BUILD/certs" >"$BUILD/feed.log" 2>&1 &
+    nohup python3 "$STUBS/feed/feed.py" "$FEED_ROOT" "$FEED_PORT" "$BUILD/certs" >"$FEED_ROOT/feed.log" 2>&1 &
+    echo $! > "$FEED_ROOT/feed.pid"
     for _ in $(seq 50); do feed_running && return; sleep 0.1; done
     echo "feed proxy did not start" >&2; return 1
 }

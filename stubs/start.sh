@@ -5,6 +5,7 @@ set -euo pipefail
 source "$(dirname "$0")/env.sh"
 ROOT="${CLICKSHARE_ROOT:-$BUILD/root}"
 start_feed
+export http_proxy="${http_proxy:-http://127.0.0.1:$FEED_PORT}"
 if ! ls -d "$ROOT"/app-* >/dev/null 2>&1; then
     [ -f "$FEED_ROOT/feed.example/clickshare/release/ClickShare-1.0.0-full.nupkg" ] || "$STUBS/publish.sh" 1.0.0
     "$STUBS/install.sh" "$ROOT" 1.0.0

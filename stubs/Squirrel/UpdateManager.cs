@@ -137,10 +137,11 @@ namespace Squirrel
                 var release = Utility.FindCurrentVersion(updateInfo.ReleasesToApply);
                 var packageDir = Utility.PackageDirectoryForAppDir(RootAppDirectory);
                 var appDir = Utility.AppDirForRelease(RootAppDirectory, release);
-                var prefix = @"lib\net45\";
-                foreach (var file in new ZipPackage(Path.Combine(packageDir, release.Filename)).GetFiles().Where(f => f.Path.StartsWith(prefix)))
+                var prefix = "lib/net45/";
+                Directory.CreateDirectory(appDir);
+                foreach (var file in new ZipPackage(Path.Combine(packageDir, release.Filename)).GetFiles().Where(f => f.Path.Replace('\\', '/').StartsWith(prefix)))
                 {
-                    var target = Path.Combine(appDir, file.Path.Substring(prefix.Length).Replace('\\', Path.DirectorySeparatorChar));
+                    var target = Path.Combine(appDir, file.Path.Replace('\\', '/').Substring(prefix.Length));
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     using (var input = file.GetStream())
                     using (var output = File.Create(target))

@@ -1,0 +1,110 @@
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace ClickShare.Tests
+{
+    public class JobTests
+    {
+        [Fact]
+        public void Start_PassesTheCommandLineToTheSignedNativeApp_AndRefusesAnUnsignedOne()
+        {
+            using (var installed = new Installed())
+            {
+                var output = installed.Start("--foo bar");
+                Assert.Contains("- Application started -", output);
+                Assert.Contains("--foo bar", installed.NativeLog());
+                Assert.True(File.Exists(Path.Combine(installed.Dir, "ClickShare", "app-1.0.0", "Logs", "Text", "ClickShare.exe.log")));
+
+                File.Copy(Path.Combine(Installed.Repo, "build", "native", "release", "clickshare_native.exe"), Path.Combine(installed.App(), "clickshare_native.exe"), true);
+                Assert.Contains("The native ClickShare app is invalid", installed.Start("--unsigned"));
+                Assert.DoesNotContain("--unsigned", installed.NativeLog());
+            }
+        }
+
+        [Fact]
+        public void ScheduledCheck_WithoutTheNativeApp_EndsTheZombieWebComponentAndCloses()
+        {
+            using (var installed = new Installed())
+            {
+                var before = installed.NativeLog();
+                var webComponent = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(installed.App(), "WebComponent", "ClickShare Web Component.exe")}\"") { UseShellExecute = false, EnvironmentVariables = { ["NATIVE_STAY_SECONDS"] = "60" } });
+                var output = installed.Start(CheckForUpdateTask.ExecArguments);
+                Assert.True(webComponent.WaitForExit(5000));
+                Assert.Contains("App isn't running. Close.", output);
+                Assert.Equal(before, installed.NativeLog());
+            }
+        }
+
+        [Fact]
+        public void WebComponent_IsCarriedOverFromTheLastNativeAppFolder()
+        {
+            using (var installed = new Installed())
+            {
+                var other = Path.Combine(installed.Dir, "other");
+                installed.Registry($"Microsoft.Win32.Registry.SetValue(@\"HKEY_CURRENT_USER\\SOFTWARE\\Melvorix\\ClickShare Installer\", \"NativeAppPath\", @\"{other}/clickshare_native.exe\");");
+                installed.Start("");
+                Assert.True(File.Exists(Path.Combine(other, "WebComponent", ".ExtractOK")));
+                Assert.True(File.Exists(Path.Combine(other, "WebComponent", "ClickShare Web Component.exe")));
+            }
+        }
+
+        [Fact]
+        public void FeedChoice_Release_Prerelease_Nightly()
+        {
+            using (var installed = new Installed())
+            {
+                Assert.Contains("Update URL: https://feed.example/clickshare/release", installed.Start(""));
+                installed.Registry("Microsoft.Win32.Registry.SetValue(@\"HKEY_CURRENT_USER\\Software\\Melvorix\\ClickShare Installer\", \"Prerelease\", 1);");
+                Assert.Contains("Update URL: https://feed-next.example/clickshare/prerelease", installed.Start(""));
+                File.Copy(Path.Combine(Installed.Repo, "build", "native", "nightly", "clickshare_native.exe"), Path.Combine(installed.App(), "clickshare_native.exe"), true);
+                Assert.Contains("Update URL: https://feed-next.example/clickshare/alpha", installed.Start(""));
+            }
+        }
+
+        [Fact]
+        public void CalendarIntegration_ReachesTheClientSettings()
+        {
+            using (var installed = new Installed())
+            {
+                try
+                {
+                    installed.Registry("Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\\SOFTWARE\\Melvorix\\ClickShare Installer\", \"CalendarIntegration\", \"Outlook\");");
+                    installed.Start("");
+                    Assert.Contains("Outlook", installed.Registry("print(Microsoft.Win32.Registry.GetValue(@\"HKEY_CURRENT_USER\\SOFTWARE\\Melvorix\\ClickShare Client\", \"CalendarIntegration\", \"missing\"));"));
+                }
+                finally
+                {
+                    installed.Registry("Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@\"SOFTWARE\\Melvorix\\ClickShare Installer\", false);");
+                }
+            }
+        }
+
+        [Fact]
+        public void Update_AppliesTheNewRelease_DropsUnsignedFiles_AndTellsTheNativeApp()
+        {
+            using (var installed = new Installed())
+            {
+                var unsigned = Path.Combine(installed.Dir, "Unsigned.dll");
+                File.Copy(Path.Combine(Installed.Repo, "build", "native", "release", "clickshare_native.exe"), unsigned);
+                installed.Publish($"1.0.1 --unsigned \"{unsigned}\"");
+                installed.Start("");
+                Assert.True(File.Exists(Path.Combine(installed.App("1.0.1"), "ClickShare.exe")));
+                Assert.False(File.Exists(Path.Combine(installed.App("1.0.1"), "Unsigned.dll")));
+                Assert.True(File.Exists(Path.Combine(installed.App("1.0.1"), "WebComponent", ".ExtractOK")));
+                Assert.Contains("--needrestart ApplyReleasesWaiting --minimized", installed.NativeLog("1.0.1"));
+            }
+        }
+
+        [Fact]
+        public void Update_FromAnUnreachableFeed_IsLoggedAndTheProgramEndsNormally()
+        {
+            using (var installed = new Installed())
+            {
+                var output = installed.Start("", "http://127.0.0.1:1");
+                Assert.Contains("Download failed!", output);
+                Assert.Contains("Application closing.", output);
+            }
+        }
+    }
+}
