@@ -1,11 +1,68 @@
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace ClickShare.Tests
 {
     public class JobTests
     {
+        private const string Values = "var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@\"SOFTWARE\\Melvorix\\ClickShare Installer\"); foreach (var n in k.GetValueNames()) print(n + \": \\\"\" + k.GetValue(n) + \"\\\"\");";
+        private const string RunValue = "print(Microsoft.Win32.Registry.GetValue(@\"HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Run\", \"ClickShare\", \"none\"));";
+        private const string UninstallIcon = "print(Microsoft.Win32.Registry.GetValue(@\"HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ClickShare\", \"DisplayIcon\", \"none\"));";
+
+        private static Process StartWebComponent(Installed installed)
+        {
+            return Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(installed.App(), "WebComponent", "ClickShare Web Component.exe")}\"") { UseShellExecute = false, EnvironmentVariables = { ["NATIVE_STAY_SECONDS"] = "60" } });
+        }
+
+        [Fact]
+        public void Hooks_Install_Updated_Uninstall()
+        {
+            using (var installed = new Installed(false))
+            {
+                var setup = Path.Combine(installed.Dir, "setup.msi");
+                File.WriteAllText(setup, "");
+                installed.Registry($"Microsoft.Win32.Registry.SetValue(@\"HKEY_CURRENT_USER\\SOFTWARE\\Melvorix\\ClickShare Installer\", \"SetupPath\", @\"{setup}\");");
+                installed.Install();
+                Assert.False(File.Exists(setup));
+                Assert.Contains(installed.Root + "/ClickShare.exe --minimized", installed.Registry(RunValue));
+                Assert.Contains(Path.Combine(installed.App(), "ClickShare.exe"), installed.Registry(UninstallIcon));
+                var shortcut = Path.Combine(installed.Home, "Desktop", "ClickShare.lnk");
+                Assert.Contains("WorkingDirectory=" + installed.App(), File.ReadAllText(shortcut));
+
+                installed.Registry($"Microsoft.Win32.Registry.SetValue(@\"HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Run\", \"ClickShare\", \"{installed.Root}/ClickShare.exe\");");
+                installed.Hook("--squirrel-updated 1.0.0");
+                installed.Hook("--squirrel-updated 1.0.0");
+                Assert.Contains(installed.Root + "/ClickShare.exe --minimized\n", installed.Registry(RunValue));
+
+                var webComponent = StartWebComponent(installed);
+                Thread.Sleep(1500);
+                installed.Hook("--squirrel-uninstall 1.0.0");
+                Assert.True(webComponent.WaitForExit(5000));
+                Assert.Contains("none", installed.Registry(RunValue));
+                Assert.Contains("none", installed.Registry(UninstallIcon));
+                Assert.False(File.Exists(shortcut));
+            }
+        }
+
+        [Fact]
+        public void FirstRun_AfterASilentMsiInstall_StartsTheNativeAppMinimized()
+        {
+            using (var installed = new Installed())
+            {
+                try
+                {
+                    installed.Registry("Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\\Software\\Melvorix\\ClickShare Installer\", \"MSIInstallationMode\", \"Silent\");");
+                    installed.Hook("--squirrel-firstrun");
+                    Assert.Contains("--squirrel-firstrun --minimized", installed.NativeLog());
+                }
+                finally
+                {
+                    installed.Registry("Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@\"SOFTWARE\\Melvorix\\ClickShare Installer\", false);");
+                }
+            }
+        }
         [Fact]
         public void Start_PassesTheCommandLineToTheSignedNativeApp_AndRefusesAnUnsignedOne()
         {
@@ -28,7 +85,8 @@ namespace ClickShare.Tests
             using (var installed = new Installed())
             {
                 var before = installed.NativeLog();
-                var webComponent = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(installed.App(), "WebComponent", "ClickShare Web Component.exe")}\"") { UseShellExecute = false, EnvironmentVariables = { ["NATIVE_STAY_SECONDS"] = "60" } });
+                var webComponent = StartWebComponent(installed);
+                Thread.Sleep(1500);
                 var output = installed.Start(CheckForUpdateTask.ExecArguments);
                 Assert.True(webComponent.WaitForExit(5000));
                 Assert.Contains("App isn't running. Close.", output);
@@ -43,8 +101,11 @@ namespace ClickShare.Tests
             {
                 var other = Path.Combine(installed.Dir, "other");
                 installed.Registry($"Microsoft.Win32.Registry.SetValue(@\"HKEY_CURRENT_USER\\SOFTWARE\\Melvorix\\ClickShare Installer\", \"NativeAppPath\", @\"{other}/clickshare_native.exe\");");
-                installed.Start("");
+                installed.Start("--carried");
                 Assert.True(File.Exists(Path.Combine(other, "WebComponent", ".ExtractOK")));
+                // the NativeAppPath file is missing: the values are reset and the installed native app runs
+                Assert.Contains("--carried", installed.NativeLog());
+                Assert.Contains("LastNativeAppPath: \"\"", installed.Registry(Values));
                 Assert.True(File.Exists(Path.Combine(other, "WebComponent", "ClickShare Web Component.exe")));
             }
         }
