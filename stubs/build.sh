@@ -14,7 +14,7 @@ rm -f "$BUILD/WebComponent.7z"
 (cd "$BUILD/webcomponent" && 7z a -bd "$BUILD/WebComponent.7z" "ClickShare Web Component.exe" >/dev/null)
 cd "$BUILD/certs"
 if [ ! -f ca.crt ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 3650 -subj "/CN=ClickShare feed stand-in CA" \
+    openssl req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 3650 -subj "/CN=ClickShare feed stand-in CA $(date +%s%N)" \
         -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" 2>/dev/null
     openssl req -x509 -newkey rsa:2048 -nodes -keyout sign.key -out sign.crt -days 3650 -subj "/CN=ClickShare code signing stand-in" 2>/dev/null
 fi
