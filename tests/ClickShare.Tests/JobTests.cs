@@ -36,9 +36,13 @@ namespace ClickShare.Tests
                 installed.Hook("--squirrel-updated 1.0.0");
                 Assert.Contains(installed.Root + "/ClickShare.exe --minimized\n", installed.Registry(RunValue));
 
+                const string Rules = @"HKEY_LOCAL_MACHINE\SYSTEM\ControlSet001\Services\SharedAccess\Parameters\FirewallPolicy\FirewallRules";
+                installed.Registry($"Microsoft.Win32.Registry.SetValue(@\"{Rules}\", \"{installed.Dir}-app\", @\"Action=Allow|App={installed.App()}/clickshare_native.exe|\"); Microsoft.Win32.Registry.SetValue(@\"{Rules}\", \"{installed.Dir}-other\", \"Action=Allow|App=/opt/other.exe|\");");
                 var webComponent = StartWebComponent(installed);
                 Thread.Sleep(1500);
                 installed.Hook("--squirrel-uninstall 1.0.0");
+                var rules = installed.Registry($"print(Microsoft.Win32.Registry.GetValue(@\"{Rules}\", \"{installed.Dir}-app\", \"gone\") + \" \" + Microsoft.Win32.Registry.GetValue(@\"{Rules}\", \"{installed.Dir}-other\", \"gone\")); Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@\"{Rules.Substring(19)}\", true).DeleteValue(\"{installed.Dir}-other\", false);");
+                Assert.Contains("gone Action=Allow|App=/opt/other.exe|", rules);
                 Assert.True(webComponent.WaitForExit(5000));
                 Assert.Contains("none", installed.Registry(RunValue));
                 Assert.Contains("none", installed.Registry(UninstallIcon));
