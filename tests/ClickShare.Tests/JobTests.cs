@@ -158,6 +158,13 @@ namespace ClickShare.Tests
                 Assert.False(File.Exists(Path.Combine(installed.App("1.0.1"), "Unsigned.dll")));
                 Assert.True(File.Exists(Path.Combine(installed.App("1.0.1"), "WebComponent", ".ExtractOK")));
                 Assert.Contains("--needrestart ApplyReleasesWaiting --minimized", installed.NativeLog("1.0.1"));
+
+                // next start, from app-1.0.1: the native app of the new release goes to the NativeAppPath folder, other folders expire
+                Directory.CreateDirectory(installed.App("0.9.0"));
+                var output = installed.Start("--second");
+                Assert.Contains("--second", installed.NativeLog());
+                Assert.True(File.Exists(Path.Combine(installed.App("0.9.0"), ".dead")), output);
+                Assert.False(File.Exists(Path.Combine(installed.App("1.0.1"), ".dead")));
             }
         }
 
