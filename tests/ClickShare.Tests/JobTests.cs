@@ -84,6 +84,18 @@ namespace ClickShare.Tests
         }
 
         [Fact]
+        public void Start_UnderADebugger_ExitsWithOne()
+        {
+            using (var installed = new Installed())
+            {
+                var output = installed.Run("bash", $"-c 'source \"{Installed.Repo}/stubs/env.sh\"; cd \"{installed.App()}\" && strace -o /dev/null mono ClickShare.exe --traced; echo exit=$?'");
+                Assert.Contains("debugger detected, Exit program.", output);
+                Assert.Contains("exit=1", output);
+                Assert.DoesNotContain("--traced", installed.NativeLog());
+            }
+        }
+
+        [Fact]
         public void ScheduledCheck_WithoutTheNativeApp_EndsTheZombieWebComponentAndCloses()
         {
             using (var installed = new Installed())
