@@ -51,6 +51,28 @@ namespace ClickShare.Tests
         }
 
         [Fact]
+        public void Install_ForAllUsers_WritesTheMachineRunKey()
+        {
+            using (var installed = new Installed(false))
+            {
+                const string Installer = @"HKEY_LOCAL_MACHINE\SOFTWARE\Melvorix\ClickShare Installer";
+                const string MachineRun = @"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\CurrentVersion\Run";
+                try
+                {
+                    installed.Registry($"Microsoft.Win32.Registry.SetValue(@\"{Installer}\", \"ALLUSERS\", \"1\"); Microsoft.Win32.Registry.SetValue(@\"{Installer}\", \"TARGETDIR\", @\"{installed.Dir}\");");
+                    installed.Install();
+                    Assert.Contains(installed.Root + "/ClickShare.exe --minimized", installed.Registry($"print(Microsoft.Win32.Registry.GetValue(@\"{MachineRun}\", \"ClickShare\", \"none\"));"));
+                    Assert.Contains("none", installed.Registry(RunValue));
+                    Assert.Contains("UserAppMode: \"2\"", installed.Registry(Values));
+                }
+                finally
+                {
+                    installed.Registry($"Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@\"{Installer.Substring(19)}\", false); Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@\"{MachineRun.Substring(19)}\", true).DeleteValue(\"ClickShare\", false);");
+                }
+            }
+        }
+
+        [Fact]
         public void FirstRun_AfterASilentMsiInstall_StartsTheNativeAppMinimized()
         {
             using (var installed = new Installed())
