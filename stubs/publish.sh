@@ -2,14 +2,13 @@
 # Stand-in for publishing a release: makes release VERSION of the built ClickShare (its exe and dlls,
 # clickshare_native.exe and WebComponent.7z), signs the exe and dll files, packs it as a .nupkg and adds
 # it to a feed channel folder with its RELEASES line.
-# Usage: publish.sh VERSION [CHANNEL (default feed.example/clickshare/release)] [--nightly] [--unsigned FILE]
+# Usage: publish.sh VERSION [CHANNEL (default feed.example/clickshare/release)] [--unsigned FILE]
 set -euo pipefail
 source "$(dirname "$0")/env.sh"
 VERSION="$1"; shift
-CHANNEL="feed.example/clickshare/release"; NATIVE=release; UNSIGNED=""
+CHANNEL="feed.example/clickshare/release"; UNSIGNED=""
 while [ $# -gt 0 ]; do
     case "$1" in
-        --nightly) NATIVE=nightly ;;
         --unsigned) UNSIGNED="$2"; shift ;;
         *) CHANNEL="$1" ;;
     esac
@@ -17,7 +16,7 @@ while [ $# -gt 0 ]; do
 done
 STAGE="$(mktemp -d)"; trap 'rm -rf "$STAGE"' EXIT
 LIB="$STAGE/lib/net45"; mkdir -p "$LIB"
-cp "$REPO"/src/ClickShare/bin/Debug/*.{exe,dll,config} "$BUILD/native/$NATIVE/clickshare_native.exe" "$BUILD/WebComponent.7z" "$LIB/"
+cp "$REPO"/src/ClickShare/bin/Debug/*.{exe,dll,config} "$BUILD/native/release/clickshare_native.exe" "$BUILD/WebComponent.7z" "$LIB/"
 for f in "$LIB"/*.exe "$LIB"/*.dll; do
     osslsigncode sign -certs "$BUILD/certs/sign.crt" -key "$BUILD/certs/sign.key" -in "$f" -out "$f.signed" >/dev/null
     mv "$f.signed" "$f"

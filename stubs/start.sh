@@ -9,7 +9,8 @@ export http_proxy="${http_proxy:-http://127.0.0.1:$FEED_PORT}"
 if ! ls -d "$ROOT"/app-* >/dev/null 2>&1; then
     [ -f "$FEED_ROOT/feed.example/clickshare/release/ClickShare-1.0.0-full.nupkg" ] || "$STUBS/publish.sh" 1.0.0
     "$STUBS/install.sh" "$ROOT" 1.0.0
+else
+    windows_keys
 fi
-windows_keys
 cd "$(ls -d "$ROOT"/app-* | sort -V | tail -1)"
 exec mono ClickShare.exe "$@"

@@ -14,6 +14,9 @@ namespace ClickShare.Tests
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "clickshare-" + Guid.NewGuid().ToString("N"));
         public string Home => Path.Combine(Dir, "home");
         public string Root => Path.Combine(Dir, "ClickShare");
+        /// <summary>The built native app stand-in, unsigned: "release" or "nightly" (99.99.99).</summary>
+        public static string NativeBuild(string kind) => Path.Combine(Repo, "build", "native", kind, "clickshare_native.exe");
+
         public string App(string version = "1.0.0") => Path.Combine(Root, "app-" + version);
         private readonly int port = Interlocked.Increment(ref nextPort);
 

@@ -9,6 +9,7 @@ namespace ClickShare.Tests
     {
         private const string Values = "var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@\"SOFTWARE\\Melvorix\\ClickShare Installer\"); foreach (var n in k.GetValueNames()) print(n + \": \\\"\" + k.GetValue(n) + \"\\\"\");";
         private const string RunValue = "print(Microsoft.Win32.Registry.GetValue(@\"HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Run\", \"ClickShare\", \"none\"));";
+        private const string DeleteMachineInstaller = "Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@\"SOFTWARE\\Melvorix\\ClickShare Installer\", false);";
         private const string UninstallIcon = "print(Microsoft.Win32.Registry.GetValue(@\"HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ClickShare\", \"DisplayIcon\", \"none\"));";
 
         private static Process StartWebComponent(Installed installed)
@@ -67,7 +68,7 @@ namespace ClickShare.Tests
                 }
                 finally
                 {
-                    installed.Registry($"Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@\"{Installer.Substring(19)}\", false); Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@\"{MachineRun.Substring(19)}\", true).DeleteValue(\"ClickShare\", false);");
+                    installed.Registry(DeleteMachineInstaller + $"Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@\"{MachineRun.Substring(19)}\", true).DeleteValue(\"ClickShare\", false);");
                 }
             }
         }
@@ -85,10 +86,11 @@ namespace ClickShare.Tests
                 }
                 finally
                 {
-                    installed.Registry("Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@\"SOFTWARE\\Melvorix\\ClickShare Installer\", false);");
+                    installed.Registry(DeleteMachineInstaller);
                 }
             }
         }
+
         [Fact]
         public void Start_PassesTheCommandLineToTheSignedNativeApp_AndRefusesAnUnsignedOne()
         {
@@ -99,7 +101,7 @@ namespace ClickShare.Tests
                 Assert.Contains("--foo bar", installed.NativeLog());
                 Assert.True(File.Exists(Path.Combine(installed.Dir, "ClickShare", "app-1.0.0", "Logs", "Text", "ClickShare.exe.log")));
 
-                File.Copy(Path.Combine(Installed.Repo, "build", "native", "release", "clickshare_native.exe"), Path.Combine(installed.App(), "clickshare_native.exe"), true);
+                File.Copy(Installed.NativeBuild("release"), Path.Combine(installed.App(), "clickshare_native.exe"), true);
                 Assert.Contains("The native ClickShare app is invalid", installed.Start("--unsigned"));
                 Assert.DoesNotContain("--unsigned", installed.NativeLog());
             }
@@ -156,7 +158,7 @@ namespace ClickShare.Tests
                 Assert.Contains("Update URL: https://feed.example/clickshare/release", installed.Start(""));
                 installed.Registry("Microsoft.Win32.Registry.SetValue(@\"HKEY_CURRENT_USER\\Software\\Melvorix\\ClickShare Installer\", \"Prerelease\", 1);");
                 Assert.Contains("Update URL: https://feed-next.example/clickshare/prerelease", installed.Start(""));
-                File.Copy(Path.Combine(Installed.Repo, "build", "native", "nightly", "clickshare_native.exe"), Path.Combine(installed.App(), "clickshare_native.exe"), true);
+                File.Copy(Installed.NativeBuild("nightly"), Path.Combine(installed.App(), "clickshare_native.exe"), true);
                 Assert.Contains("Update URL: https://feed-next.example/clickshare/alpha", installed.Start(""));
             }
         }
@@ -174,7 +176,7 @@ namespace ClickShare.Tests
                 }
                 finally
                 {
-                    installed.Registry("Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@\"SOFTWARE\\Melvorix\\ClickShare Installer\", false);");
+                    installed.Registry(DeleteMachineInstaller);
                 }
             }
         }
@@ -185,7 +187,7 @@ namespace ClickShare.Tests
             using (var installed = new Installed())
             {
                 var unsigned = Path.Combine(installed.Dir, "Unsigned.dll");
-                File.Copy(Path.Combine(Installed.Repo, "build", "native", "release", "clickshare_native.exe"), unsigned);
+                File.Copy(Installed.NativeBuild("release"), unsigned);
                 installed.Publish($"1.0.1 --unsigned \"{unsigned}\"");
                 installed.Start("");
                 Assert.True(File.Exists(Path.Combine(installed.App("1.0.1"), "ClickShare.exe")));

@@ -13,7 +13,7 @@ namespace ClickShare.Tests
         public void AuthenticodeTools_TrustsOnlyASignedFile()
         {
             var build = Path.Combine(Installed.Repo, "build");
-            var unsigned = Path.Combine(build, "native", "release", "clickshare_native.exe");
+            var unsigned = Installed.NativeBuild("release");
             var signed = Path.GetTempFileName();
             try
             {
