@@ -1,5 +1,5 @@
 # Sourced by the stand-in scripts: where things are, and the environment that lets the program run
-# on this host (Windows API stand-ins, backslash paths, the feed proxy as the system proxy).
+# on this host (Windows API stand-ins, the certificate Windows would trust, backslash paths, the feed proxy as the system proxy).
 STUBS="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 REPO="$(dirname "$STUBS")"
 BUILD="${CLICKSHARE_BUILD:-$REPO/build}"
@@ -9,6 +9,7 @@ export MONO_IOMAP=all
 export LD_PRELOAD="$BUILD/win32/libkernel32.so"
 export LD_LIBRARY_PATH="$BUILD/win32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export PATH="$STUBS/win32:$PATH"
+export WINTRUST_CERTIFICATE="$BUILD/certs/sign.crt"
 
 # Windows always has these keys; Mono's registry starts empty, so make them as the host's own state.
 windows_keys() {

@@ -14,7 +14,6 @@ TMP="$(mktemp -d)"; 7z x -bd -o"$TMP" "$ROOT/packages/$PKG" lib >/dev/null
 cp -r "$TMP"/lib/net45/. "$APP/"; rm -rf "$TMP"
 windows_keys
 cd "$APP"
-mono ClickShare.exe --squirrel-install "$VERSION" >>"$ROOT/install.log" 2>&1 \
-    || echo "install hook ended early (exit $?): on this host the Task Scheduler step can't run (Mono has no COM); going on"
+mono ClickShare.exe --squirrel-install "$VERSION" >>"$ROOT/install.log" 2>&1
 mono ClickShare.exe --squirrel-firstrun >>"$ROOT/install.log" 2>&1
 echo "installed $VERSION in $ROOT"

@@ -1,7 +1,9 @@
 // Stand-in for Squirrel.Windows' UpdateManager, ReleaseEntry, UpdateInfo and ShortcutLocation:
-// reads a RELEASES feed (folder or http(s) through the system proxy), downloads, checks and unpacks packages.
+// reads a RELEASES feed (folder or http(s) through the system proxy), downloads, checks and unpacks packages,
+// then runs the new release's exe with --squirrel-updated VERSION and waits for it.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -152,6 +154,11 @@ namespace Squirrel
                 var releasesFile = Path.Combine(packageDir, "RELEASES");
                 var entries = Utility.LoadLocalReleases(RootAppDirectory).Where(e => e.Filename != release.Filename).Concat(new[] { release });
                 File.WriteAllLines(releasesFile, entries.Select(e => e.ToString()));
+                var hook = new ProcessStartInfo(Path.Combine(appDir, Path.GetFileName(Assembly.GetEntryAssembly().Location)), "--squirrel-updated " + release.Version) { UseShellExecute = false, WorkingDirectory = appDir };
+                using (var process = Process.Start(hook))
+                {
+                    process.WaitForExit();
+                }
                 return appDir;
             });
         }

@@ -37,8 +37,8 @@ namespace ClickShare.Tests
         /// <summary>Runs the installed program by the README's start command; gives back what it printed.</summary>
         public string Start(string args, string proxy = null) => Script("start.sh", args, proxy);
 
-        /// <summary>Runs ClickShare.exe of app-1.0.0 directly with the stand-ins' environment (hooks that end at the Task Scheduler step).</summary>
-        public string Hook(string args) => Run("bash", $"-c 'source \"{Repo}/stubs/env.sh\"; cd \"{App()}\" && mono ClickShare.exe {args}'");
+        /// <summary>Runs ClickShare.exe of app-1.0.0 directly with the stand-ins' environment; the output ends with its exit code.</summary>
+        public string Hook(string args) => Run("bash", $"-c 'source \"{Repo}/stubs/env.sh\"; cd \"{App()}\" && mono ClickShare.exe {args}; echo exit=$?'");
 
         /// <summary>Runs C# statements against this root's registry (HKCU lives under its HOME).</summary>
         public string Registry(string statements) => Run("csharp", $"-e '{statements}'");

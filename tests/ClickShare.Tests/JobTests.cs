@@ -31,23 +31,29 @@ namespace ClickShare.Tests
                 Assert.Contains(Path.Combine(installed.App(), "ClickShare.exe"), installed.Registry(UninstallIcon));
                 var shortcut = Path.Combine(installed.Home, "Desktop", "ClickShare.lnk");
                 Assert.Contains("WorkingDirectory=" + installed.App(), File.ReadAllText(shortcut));
+                var task = Path.Combine(installed.Home, ".tasks", CheckForUpdateTask.TaskName);
+                var registered = File.ReadAllText(task);
+                Assert.Contains($"Path={installed.Root}/ClickShare.exe\nArguments=--checkAndUpdateOnly\n", registered);
+                Assert.Contains("Interval=PT8H\n", registered);
 
                 installed.Registry($"Microsoft.Win32.Registry.SetValue(@\"HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Run\", \"ClickShare\", \"{installed.Root}/ClickShare.exe\");");
-                installed.Hook("--squirrel-updated 1.0.0");
-                installed.Hook("--squirrel-updated 1.0.0");
+                Assert.Contains("exit=0", installed.Hook("--squirrel-updated 1.0.0"));
+                Assert.Contains("exit=0", installed.Hook("--squirrel-updated 1.0.0"));
                 Assert.Contains(installed.Root + "/ClickShare.exe --minimized\n", installed.Registry(RunValue));
+                Assert.True(File.Exists(task));
 
                 const string Rules = @"HKEY_LOCAL_MACHINE\SYSTEM\ControlSet001\Services\SharedAccess\Parameters\FirewallPolicy\FirewallRules";
                 installed.Registry($"Microsoft.Win32.Registry.SetValue(@\"{Rules}\", \"{installed.Dir}-app\", @\"Action=Allow|App={installed.App()}/clickshare_native.exe|\"); Microsoft.Win32.Registry.SetValue(@\"{Rules}\", \"{installed.Dir}-other\", \"Action=Allow|App=/opt/other.exe|\");");
                 var webComponent = StartWebComponent(installed);
                 Thread.Sleep(1500);
-                installed.Hook("--squirrel-uninstall 1.0.0");
+                Assert.Contains("exit=0", installed.Hook("--squirrel-uninstall 1.0.0"));
                 var rules = installed.Registry($"print(Microsoft.Win32.Registry.GetValue(@\"{Rules}\", \"{installed.Dir}-app\", \"gone\") + \" \" + Microsoft.Win32.Registry.GetValue(@\"{Rules}\", \"{installed.Dir}-other\", \"gone\")); Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@\"{Rules.Substring(19)}\", true).DeleteValue(\"{installed.Dir}-other\", false);");
                 Assert.Contains("gone Action=Allow|App=/opt/other.exe|", rules);
                 Assert.True(webComponent.WaitForExit(5000));
                 Assert.Contains("none", installed.Registry(RunValue));
                 Assert.Contains("none", installed.Registry(UninstallIcon));
                 Assert.False(File.Exists(shortcut));
+                Assert.False(File.Exists(task));
             }
         }
 
@@ -194,6 +200,7 @@ namespace ClickShare.Tests
                 Assert.False(File.Exists(Path.Combine(installed.App("1.0.1"), "Unsigned.dll")));
                 Assert.True(File.Exists(Path.Combine(installed.App("1.0.1"), "WebComponent", ".ExtractOK")));
                 Assert.Contains("--needrestart ApplyReleasesWaiting --minimized", installed.NativeLog("1.0.1"));
+                Assert.Contains("1.0.1", installed.Registry("print(Microsoft.Win32.Registry.GetValue(@\"HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ClickShare\", \"DisplayVersion\", \"none\"));"));
 
                 // next start, from app-1.0.1: the native app of the new release goes to the NativeAppPath folder, other folders expire
                 Directory.CreateDirectory(installed.App("0.9.0"));

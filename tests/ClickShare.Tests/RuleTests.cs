@@ -10,7 +10,7 @@ namespace ClickShare.Tests
     public class RuleTests
     {
         [Fact]
-        public void AuthenticodeTools_TrustsOnlyASignedFile()
+        public void AuthenticodeTools_TrustsOnlyASignedUnchangedFile()
         {
             var build = Path.Combine(Installed.Repo, "build");
             var unsigned = Installed.NativeBuild("release");
@@ -21,6 +21,10 @@ namespace ClickShare.Tests
                 System.Diagnostics.Process.Start("osslsigncode", $"sign -certs \"{build}/certs/sign.crt\" -key \"{build}/certs/sign.key\" -in \"{unsigned}\" -out \"{signed}\"").WaitForExit();
                 Assert.True(AuthenticodeTools.IsTrusted(signed));
                 Assert.False(AuthenticodeTools.IsTrusted(unsigned));
+                var bytes = File.ReadAllBytes(signed);
+                bytes[0x400] ^= 1;
+                File.WriteAllBytes(signed, bytes);
+                Assert.False(AuthenticodeTools.IsTrusted(signed));
             }
             finally
             {
