@@ -4,9 +4,9 @@
 set -euo pipefail
 source "$(dirname "$0")/env.sh"
 mkdir -p "$BUILD/win32" "$BUILD/certs" "$BUILD/native/release" "$BUILD/native/nightly" "$BUILD/webcomponent"
-gcc -shared -fPIC -O2 -o "$BUILD/win32/libkernel32.so" "$STUBS/win32/kernel32.c"
-gcc -shared -fPIC -O2 -o "$BUILD/win32/libwintrust.so" "$STUBS/win32/wintrust.c"
-gcc -shared -fPIC -O2 -o "$BUILD/win32/libole32.so" "$STUBS/win32/ole32.c"
+for lib in kernel32 wintrust ole32; do
+    gcc -shared -fPIC -O2 -o "$BUILD/win32/lib$lib.so" "$STUBS/win32/$lib.c"
+done
 dotnet build "$REPO/ClickShare.slnx" -nologo -v q
 dotnet build "$STUBS/clickshare_native/clickshare_native.csproj" -nologo -v q -o "$BUILD/native/release"
 dotnet build "$STUBS/clickshare_native/clickshare_native.csproj" -nologo -v q -p:NativeVersion=99.99.99 -o "$BUILD/native/nightly" -p:IntermediateOutputPath=obj/nightly/

@@ -71,20 +71,22 @@ static int same(const GUID *g, const char *text)
 
 static size_t length(BSTR s) { return s ? ((uint32_t *)s)[-1] / 2 : 0; }
 
-/* a new BSTR of the two texts one after the other */
-static BSTR join(BSTR a, BSTR b)
+/* a new BSTR of the two texts one after the other, the separator (unless 0) between them */
+static BSTR join(BSTR a, uint16_t separator, BSTR b)
 {
-    size_t n = length(a), m = length(b);
+    size_t n = length(a) + (separator != 0), m = length(b);
     uint32_t *block = malloc(4 + 2 * (n + m) + 2);
     BSTR s = (BSTR)(block + 1);
     block[0] = (uint32_t)(2 * (n + m));
-    memcpy(s, a ? a : s, 2 * n);
+    memcpy(s, a ? a : s, 2 * length(a));
+    if (separator)
+        s[n - 1] = separator;
     memcpy(s + n, b ? b : s, 2 * m);
     s[n + m] = 0;
     return s;
 }
 
-static BSTR copy(BSTR s) { return join(s, NULL); }
+static BSTR copy(BSTR s) { return join(s, 0, NULL); }
 
 static char *utf8(BSTR s)
 {
@@ -245,10 +247,9 @@ static HRESULT register_task_definition(struct object *folder, BSTR name, struct
     free(file);
     if (!f)
         return FILE_NOT_FOUND;
-    uint16_t separator[] = { 2, 0, '\\', 0 };
-    BSTR prefix = length(folder->path) && folder->path[length(folder->path) - 1] == '\\' ? copy(folder->path) : join(folder->path, separator + 2);
+    size_t n = length(folder->path);
     *out = make(registered_task_vtbl, IID_REGISTERED_TASK, NULL, NULL);
-    (*out)->path = join(prefix, name);
+    (*out)->path = join(folder->path, n && folder->path[n - 1] == '\\' ? 0 : '\\', name);
     return S_OK;
 }
 
@@ -261,9 +262,10 @@ static HRESULT get_folder(struct object *service, BSTR path, struct object **out
     int found = (length(path) == 1 && path[0] == '\\') || stat(dir, &st) == 0;
     (void)service;
     free(dir);
-    *out = found ? make(folder_vtbl, IID_TASK_FOLDER, NULL, NULL) : NULL;
+    *out = NULL;
     if (!found)
         return FILE_NOT_FOUND;
+    *out = make(folder_vtbl, IID_TASK_FOLDER, NULL, NULL);
     (*out)->path = copy(path);
     return S_OK;
 }

@@ -10,7 +10,8 @@ namespace ClickShare.Tests
         private const string Values = "var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@\"SOFTWARE\\Melvorix\\ClickShare Installer\"); foreach (var n in k.GetValueNames()) print(n + \": \\\"\" + k.GetValue(n) + \"\\\"\");";
         private const string RunValue = "print(Microsoft.Win32.Registry.GetValue(@\"HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Run\", \"ClickShare\", \"none\"));";
         private const string DeleteMachineInstaller = "Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@\"SOFTWARE\\Melvorix\\ClickShare Installer\", false);";
-        private const string UninstallIcon = "print(Microsoft.Win32.Registry.GetValue(@\"HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ClickShare\", \"DisplayIcon\", \"none\"));";
+        private static string UninstallValue(string name) => $"print(Microsoft.Win32.Registry.GetValue(@\"HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ClickShare\", \"{name}\", \"none\"));";
+        private static readonly string UninstallIcon = UninstallValue("DisplayIcon");
 
         private static Process StartWebComponent(Installed installed)
         {
@@ -200,7 +201,7 @@ namespace ClickShare.Tests
                 Assert.False(File.Exists(Path.Combine(installed.App("1.0.1"), "Unsigned.dll")));
                 Assert.True(File.Exists(Path.Combine(installed.App("1.0.1"), "WebComponent", ".ExtractOK")));
                 Assert.Contains("--needrestart ApplyReleasesWaiting --minimized", installed.NativeLog("1.0.1"));
-                Assert.Contains("1.0.1", installed.Registry("print(Microsoft.Win32.Registry.GetValue(@\"HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ClickShare\", \"DisplayVersion\", \"none\"));"));
+                Assert.Contains("1.0.1", installed.Registry(UninstallValue("DisplayVersion")));
 
                 // next start, from app-1.0.1: the native app of the new release goes to the NativeAppPath folder, other folders expire
                 Directory.CreateDirectory(installed.App("0.9.0"));
