@@ -28,7 +28,7 @@ namespace ClickShare
                 using (var mgr = new UpdateManager(updateUrl))
                 {
                     SquirrelAwareApp.HandleEvents(
-                        onInitialInstall: async (version) =>
+                        onInitialInstall: (version) =>
                         {
                             log.Debug("onInitialInstall.");
 
@@ -42,7 +42,7 @@ namespace ClickShare
                             mgr.CreateRunAtWindowsStartupRegistryKey();
 
                             log.Debug("Creating uninstaller registry key...");
-                            await mgr.CreateUninstallerRegistryEntry();
+                            mgr.CreateUninstallerRegistryEntry().Wait();
 
                             log.Debug("Delete the msi setup files...");
                             mgr.DeleteMsiSetupFiles();
@@ -52,7 +52,7 @@ namespace ClickShare
                             var CheckForUpdateTaskObject = (TaskScheduler.TaskScheduler)Activator.CreateInstance(CheckForUpdateTaskCOM);
                             new CheckForUpdateTask().Register(CheckForUpdateTaskObject, Path.Combine(mgr.RootAppDirectory, Path.GetFileName(Assembly.GetEntryAssembly().Location)));
                         },
-                        onAppUpdate: async (version) =>
+                        onAppUpdate: (version) =>
                         {
                             log.Debug("onAppUpdate.");
 
@@ -89,7 +89,7 @@ namespace ClickShare
                             log.Debug("Updated: " + str);
 
                             log.Debug("Updating uninstaller registry key...");
-                            await mgr.CreateUninstallerRegistryEntry();
+                            mgr.CreateUninstallerRegistryEntry().Wait();
 
                             log.Debug("Register the checking update task...");
                             Type CheckForUpdateTaskCOM = Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD"));
@@ -105,11 +105,12 @@ namespace ClickShare
                             {
                                 log.Info("Web Components are still running...");
 
-                                var proc = new Process();
+                                using var proc = new Process();
                                 proc.StartInfo.CreateNoWindow = true;
                                 proc.StartInfo.FileName = "taskkill";
                                 proc.StartInfo.Arguments = "/f /im \"ClickShare Web Component.exe\"";
                                 proc.Start();
+                                proc.WaitForExit();
 
                                 log.Info("Kill Web Components...");
                             }

@@ -156,7 +156,7 @@ namespace ClickShare
                             else
                             {
                                 // No need to check first arg because it is exe path.
-                                var parameters = string.Join(" ", args, 1, args.Length - 1);
+                                var parameters = string.Join(" ", args.Skip(1).Select(arg => arg.Contains(" ") ? $"\"{arg}\"" : arg));
                                 RunNativeAppWithParameters(outPath, parameters);
                             }
                         }
@@ -250,7 +250,7 @@ namespace ClickShare
                     });
 
                     // Check the web component extract status
-                    string releaseFolder = $@"{mgr.RootAppDirectory}\app-{updateInfo.ReleasesToApply[0].Version}";
+                    string releaseFolder = $@"{mgr.RootAppDirectory}\app-{updateInfo.FutureReleaseEntry.Version}";
                     string sevenZipFilepath = releaseFolder + @"\WebComponent.7z";
                     string extractFolderPath = releaseFolder + @"\WebComponent";
                     Utility.ExtractWebComponent(Log, sevenZipFilepath, extractFolderPath);

@@ -178,16 +178,20 @@ namespace Squirrel
             });
         }
 
+        // Asynchronous, as its callers await it: the entry is written on another thread a moment later.
         public Task CreateUninstallerRegistryEntry()
         {
-            using (var key = Registry.CurrentUser.CreateSubKey(UninstallKey))
+            return Task.Run(async () =>
             {
-                key.SetValue("DisplayName", ApplicationName);
-                key.SetValue("DisplayVersion", CurrentlyInstalledVersion()?.ToString() ?? "");
-                key.SetValue("InstallLocation", RootAppDirectory);
-                key.SetValue("UninstallString", "\"" + Path.Combine(RootAppDirectory, "Update.exe") + "\" --uninstall");
-            }
-            return Task.FromResult(0);
+                await Task.Delay(100);
+                using (var key = Registry.CurrentUser.CreateSubKey(UninstallKey))
+                {
+                    key.SetValue("DisplayName", ApplicationName);
+                    key.SetValue("DisplayVersion", CurrentlyInstalledVersion()?.ToString() ?? "");
+                    key.SetValue("InstallLocation", RootAppDirectory);
+                    key.SetValue("UninstallString", "\"" + Path.Combine(RootAppDirectory, "Update.exe") + "\" --uninstall");
+                }
+            });
         }
 
         public void RemoveUninstallerRegistryEntry()

@@ -38,10 +38,10 @@ namespace ClickShare.Amplitude
         private async Task<SendResult> DoApiCall(string endPoint, string data)
         {
             var result = SendResult.Success;
-            var content = new StringContent(data, Encoding.UTF8, "application/json");
+            using var content = new StringContent(data, Encoding.UTF8, "application/json");
             try
             {
-                var response = await httpClient.PostAsync("https://api.amplitude.com/2/" + endPoint, content);
+                using var response = await httpClient.PostAsync("https://api.amplitude.com/2/" + endPoint, content);
                 if ((int)response.StatusCode >= 500)
                 {
                     result = SendResult.ServerError;

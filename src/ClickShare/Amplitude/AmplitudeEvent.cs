@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Web;
 using Microsoft.Win32;
 
 namespace ClickShare.Amplitude
@@ -132,23 +133,23 @@ namespace ClickShare.Amplitude
             StringBuilder sb = new StringBuilder("{");
             sb.AppendFormat("\"api_key\": \"{0}\",", AmplitudeAPIKey);
             sb.Append("\"events\": [ {");
-            sb.AppendFormat("\"event_type\": \"{0}\",", eventType);
+            sb.AppendFormat("\"event_type\": \"{0}\",", HttpUtility.JavaScriptStringEncode(eventType));
             sb.AppendFormat("\"device_id\": \"{0}\",", deviceID);
             sb.Append("\"device_model\": \"Desktop App\",");
             sb.AppendFormat("\"app_version\": \"{0}\",", AppVersion);
             sb.Append("\"platform\": \"windows\",");
             sb.Append("\"os_name\": \"windows\",");
             sb.AppendFormat("\"os_version\": \"{0}\",", OsVersion);
-            sb.AppendFormat("\"time\": \"{0}\",", DateTime.UtcNow.ToUnixEpoch());
+            sb.AppendFormat("\"time\": \"{0}\"", DateTime.UtcNow.ToUnixEpoch());
 
             for (int i = 0; i < eventProperties?.Count; i++)
             {
                 if (i == 0)
                 {
-                    sb.Append("\"event_properties\": {");
+                    sb.Append(",\"event_properties\": {");
                 }
                 KeyValuePair<string, string> eventProperty = eventProperties.ElementAt(i);
-                sb.AppendFormat("\"{0}\": \"{1}\"", eventProperty.Key, eventProperty.Value);
+                sb.AppendFormat("\"{0}\": \"{1}\"", HttpUtility.JavaScriptStringEncode(eventProperty.Key), HttpUtility.JavaScriptStringEncode(eventProperty.Value));
                 if (i != eventProperties.Count - 1)
                 {
                     sb.Append(",");

@@ -5,6 +5,7 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 
 namespace ClickShare.Crypto
 {
@@ -54,6 +55,17 @@ namespace ClickShare.Crypto
             var sslStream = new SslStream(client2.GetStream(), false, validateServerCertificate);
             try
             {
+                if (proxy != null && proxy != uri)
+                {
+                    // Through a proxy, ask it for a tunnel to the host first; the handshake then goes through it
+                    var request = Encoding.ASCII.GetBytes($"CONNECT {uri.Host}:{uri.Port} HTTP/1.1\r\nHost: {uri.Host}:{uri.Port}\r\n\r\n");
+                    client2.GetStream().Write(request, 0, request.Length);
+                    var reply = "";
+                    for (int b; !reply.EndsWith("\r\n\r\n") && (b = client2.GetStream().ReadByte()) >= 0;)
+                    {
+                        reply += (char)b;
+                    }
+                }
                 sslStream.AuthenticateAsClient(uri.Host);
             }
             catch (Exception)

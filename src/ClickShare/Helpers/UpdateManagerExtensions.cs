@@ -278,7 +278,7 @@ namespace ClickShare.Helpers
                     }
                 }
             }
-            catch (UnauthorizedAccessException ex)
+            catch (Exception ex) when (ex is UnauthorizedAccessException || ex is System.Security.SecurityException)
             {
                 Log.Debug(ex.Message ?? "");
             }
@@ -290,7 +290,7 @@ namespace ClickShare.Helpers
             {
                 Registry.LocalMachine.DeleteSubKeyTree(kRegKeyClickShareInstaller, false);
             }
-            catch (UnauthorizedAccessException ex)
+            catch (Exception ex) when (ex is UnauthorizedAccessException || ex is System.Security.SecurityException)
             {
                 Log.Debug(ex.Message ?? "");
             }

@@ -43,7 +43,11 @@ namespace ClickShare.Services
                 {
                     var subKey = softwareKey.OpenSubKey(subKeyName, true);
                     var value = subKey?.GetValue("DisplayName");
-                    if (value == null || value.ToString() != installShieldCompatibleName) continue;
+                    if (value == null || value.ToString() != installShieldCompatibleName)
+                    {
+                        subKey?.Close();
+                        continue;
+                    }
 
                     subKey.SetValue("DisplayIcon", location);
                     subKey.Close();
