@@ -48,26 +48,26 @@ namespace ClickShare
                             mgr.DeleteMsiSetupFiles();
 
                             log.Debug("Register the checking update task...");
-                            Type CheckForUpdateTaskCOM = Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD"));
-                            var CheckForUpdateTaskObject = (TaskScheduler.TaskScheduler)Activator.CreateInstance(CheckForUpdateTaskCOM);
-                            new CheckForUpdateTask().Register(CheckForUpdateTaskObject, Path.Combine(mgr.RootAppDirectory, Path.GetFileName(Assembly.GetEntryAssembly().Location)));
+                            Type taskSchedulerType = Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD"));
+                            var taskScheduler = (TaskScheduler.TaskScheduler)Activator.CreateInstance(taskSchedulerType);
+                            new CheckForUpdateTask().Register(taskScheduler, Path.Combine(mgr.RootAppDirectory, Path.GetFileName(Assembly.GetEntryAssembly().Location)));
                         },
                         onAppUpdate: (version) =>
                         {
                             log.Debug("onAppUpdate.");
 
-                            string startMenuDir = "";
+                            string desktopDir = "";
                             try
                             {
-                                startMenuDir = mgr.CheckIsAllusersApp() ? Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory) : Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+                                desktopDir = mgr.CheckIsAllusersApp() ? Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory) : Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                             }
                             catch (Exception e)
                             {
                                 log.Error("onAppUpdate: GetFolderPath failed!!! " + e.Message);
                                 //fallback to previous implementation, it might not work if pinning via shell is disabled
-                                startMenuDir = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+                                desktopDir = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
                             }
-                            var shortcut = Path.Combine(startMenuDir, Assembly.GetEntryAssembly().GetName().Name + ".lnk");
+                            var shortcut = Path.Combine(desktopDir, Assembly.GetEntryAssembly().GetName().Name + ".lnk");
                             if (File.Exists(shortcut))
                             {
                                 try
@@ -92,9 +92,9 @@ namespace ClickShare
                             mgr.CreateUninstallerRegistryEntry().Wait();
 
                             log.Debug("Register the checking update task...");
-                            Type CheckForUpdateTaskCOM = Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD"));
-                            var CheckForUpdateTaskObject = (TaskScheduler.TaskScheduler)Activator.CreateInstance(CheckForUpdateTaskCOM);
-                            new CheckForUpdateTask().Register(CheckForUpdateTaskObject, Path.Combine(mgr.RootAppDirectory, Path.GetFileName(Assembly.GetEntryAssembly().Location)));
+                            Type taskSchedulerType = Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD"));
+                            var taskScheduler = (TaskScheduler.TaskScheduler)Activator.CreateInstance(taskSchedulerType);
+                            new CheckForUpdateTask().Register(taskScheduler, Path.Combine(mgr.RootAppDirectory, Path.GetFileName(Assembly.GetEntryAssembly().Location)));
                         },
                         onAppUninstall: (version) =>
                         {
@@ -132,9 +132,9 @@ namespace ClickShare
                             }
 
                             log.Info("Unregister the checking update task...");
-                            Type CheckForUpdateTaskCOM = Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD"));
-                            var CheckForUpdateTaskObject = (TaskScheduler.TaskScheduler)Activator.CreateInstance(CheckForUpdateTaskCOM);
-                            new CheckForUpdateTask().Unregister(CheckForUpdateTaskObject);
+                            Type taskSchedulerType = Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD"));
+                            var taskScheduler = (TaskScheduler.TaskScheduler)Activator.CreateInstance(taskSchedulerType);
+                            new CheckForUpdateTask().Unregister(taskScheduler);
                         },
                         onFirstRun: () =>
                             {

@@ -345,7 +345,7 @@ namespace ClickShare
         {
             string nativeAppPathAtRegistry = "";
             string lastNativeAppPathAtRegistry = "";
-            string webComponentDir = "";
+            string nativeAppDir = "";
 
             // Check the the native app path is updated (App is reinstalled or first install)
             UpdateManagerExtensions.ReadRegistryNativeAppPath(ref lastNativeAppPathAtRegistry, ref nativeAppPathAtRegistry);
@@ -365,12 +365,12 @@ namespace ClickShare
             Log.Info("REG NativeAppPath: " + nativeAppPathAtRegistry);
             Log.Info("REG LastNativeAppPath: " + lastNativeAppPathAtRegistry);
 
-            webComponentDir = Path.GetDirectoryName(nativeAppPathAtRegistry);
+            nativeAppDir = Path.GetDirectoryName(nativeAppPathAtRegistry);
 
-            var UNEXPECTED_COMPONENT_DIR = Path.GetDirectoryName(lastNativeAppPathAtRegistry) + @"\WebComponent";
+            var lastWebComponentDir = Path.GetDirectoryName(lastNativeAppPathAtRegistry) + @"\WebComponent";
 
-            if (File.Exists(UNEXPECTED_COMPONENT_DIR + @"\.ExtractOK") &&
-                !File.Exists(webComponentDir + @"\WebComponent\.ExtractOK"))
+            if (File.Exists(lastWebComponentDir + @"\.ExtractOK") &&
+                !File.Exists(nativeAppDir + @"\WebComponent\.ExtractOK"))
             {
                 // Install web component to the new native app dir
                 Log.Info("Update web component...");

@@ -30,9 +30,9 @@ namespace ClickShare.Amplitude
         {
         }
 
-        public Task<SendResult> SendEvent(AmplitudeEvent ampltudEvent)
+        public Task<SendResult> SendEvent(AmplitudeEvent amplitudeEvent)
         {
-            return DoApiCall("httpapi", ampltudEvent.ToString());
+            return DoApiCall("httpapi", amplitudeEvent.ToString());
         }
 
         private async Task<SendResult> DoApiCall(string endPoint, string data)

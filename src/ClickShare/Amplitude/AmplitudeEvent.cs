@@ -119,13 +119,13 @@ namespace ClickShare.Amplitude
             this.eventType = eventType;
         }
 
-        public void AddEventProperties(string eventName, string eventValue)
+        public void AddEventProperties(string propertyName, string propertyValue)
         {
             if (eventProperties == null)
             {
                 eventProperties = new Dictionary<string, string>();
             }
-            eventProperties.Add(eventName, eventValue);
+            eventProperties.Add(propertyName, propertyValue);
         }
 
         public override string ToString()

@@ -32,17 +32,17 @@ namespace ClickShare.Crypto
                 proxy = client.Proxy.GetProxy(uri);
             }
 
-            TcpClient client2;
+            TcpClient tcpClient;
             try
             {
                 if (proxy == null)
                 {
-                    client2 = new TcpClient(uri.Host, uri.Port);
+                    tcpClient = new TcpClient(uri.Host, uri.Port);
                     Log.Info("Connect to update URL: " + uri.Host);
                 }
                 else
                 {
-                    client2 = new TcpClient(proxy.DnsSafeHost, proxy.Port);
+                    tcpClient = new TcpClient(proxy.DnsSafeHost, proxy.Port);
                     Log.Info("Connect to default proxy URL: " + proxy.DnsSafeHost);
                 }
             }
@@ -52,16 +52,16 @@ namespace ClickShare.Crypto
                 return false;
             }
 
-            var sslStream = new SslStream(client2.GetStream(), false, validateServerCertificate);
+            var sslStream = new SslStream(tcpClient.GetStream(), false, ValidateServerCertificate);
             try
             {
                 if (proxy != null && proxy != uri)
                 {
                     // Through a proxy, ask it for a tunnel to the host first; the handshake then goes through it
                     var request = Encoding.ASCII.GetBytes($"CONNECT {uri.Host}:{uri.Port} HTTP/1.1\r\nHost: {uri.Host}:{uri.Port}\r\n\r\n");
-                    client2.GetStream().Write(request, 0, request.Length);
+                    tcpClient.GetStream().Write(request, 0, request.Length);
                     var reply = "";
-                    for (int b; !reply.EndsWith("\r\n\r\n") && (b = client2.GetStream().ReadByte()) >= 0;)
+                    for (int b; !reply.EndsWith("\r\n\r\n") && (b = tcpClient.GetStream().ReadByte()) >= 0;)
                     {
                         reply += (char)b;
                     }
@@ -70,15 +70,15 @@ namespace ClickShare.Crypto
             }
             catch (Exception)
             {
-                client2.Close();
+                tcpClient.Close();
                 return false;
             }
 
-            client2.Close();
+            tcpClient.Close();
             return true;
         }
 
-        public static bool validateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        public static bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             if (sslPolicyErrors != SslPolicyErrors.None)
             {

@@ -421,10 +421,10 @@ namespace ClickShare.Helpers
             {
                 // Auto inoperation update process
                 bUpdateRegValues = true;
-                foreach (var patDir in Directory.EnumerateDirectories(updateManager.RootAppDirectory, "app-*"))
+                foreach (var appDir in Directory.EnumerateDirectories(updateManager.RootAppDirectory, "app-*"))
                 {
-                    string pathFindApp = Path.Combine(patDir, nativeExeName);
-                    string pathDeadApp = Path.Combine(patDir, ".dead");
+                    string pathFindApp = Path.Combine(appDir, nativeExeName);
+                    string pathDeadApp = Path.Combine(appDir, ".dead");
                     if (String.Compare(pathFindApp, pathTempNativeApp, true) != 0 && !File.Exists(pathDeadApp) && File.Exists(pathFindApp))
                     {
                         pathRunNativeApp = pathFindApp;
@@ -539,12 +539,12 @@ namespace ClickShare.Helpers
                 if (!string.IsNullOrEmpty(pathLastNativeApp) && !string.IsNullOrEmpty(pathInstallNativeApp))
                 {
                     var appDirList = new List<string>();
-                    foreach (var patDir in Directory.EnumerateDirectories(updateManager.RootAppDirectory, "app-*"))
+                    foreach (var appDir in Directory.EnumerateDirectories(updateManager.RootAppDirectory, "app-*"))
                     {
-                        string pathNativeApp = Path.Combine(patDir, nativeExeName);
+                        string pathNativeApp = Path.Combine(appDir, nativeExeName);
                         if (String.Compare(pathNativeApp, pathLastNativeApp, true) != 0 && String.Compare(pathNativeApp, pathInstallNativeApp, true) != 0)
                         {
-                            appDirList.Add(patDir);
+                            appDirList.Add(appDir);
                         }
                     }
                     foreach (var dir in appDirList)

@@ -43,7 +43,7 @@ namespace ClickShare.TamperProof
             }
         }
 
-        public static void DetectRemoteDebgger()
+        public static void DetectRemoteDebugger()
         {
             bool isDebuggerPresent = false;
             CheckRemoteDebuggerPresent(Process.GetCurrentProcess().Handle, ref isDebuggerPresent);
@@ -61,7 +61,7 @@ namespace ClickShare.TamperProof
         {
             DetectNativeDebugger();
             DetectManagedDebugger();
-            DetectRemoteDebgger();
+            DetectRemoteDebugger();
         }
     }
 }
