@@ -85,8 +85,7 @@ namespace ClickShare
                             mgr.CreateShortcutForClickShareClient(Path.GetFileName(Assembly.GetEntryAssembly().Location), !Environment.CommandLine.Contains("squirrel-install"));
 
                             log.Debug("Updating registry key to run on windows startup.");
-                            string str = mgr.UpdateRunAtWindowsStartupRegistryKey();
-                            log.Debug("Updated: " + str);
+                            log.Debug("Updated: " + mgr.UpdateRunAtWindowsStartupRegistryKey());
 
                             log.Debug("Updating uninstaller registry key...");
                             mgr.CreateUninstallerRegistryEntry().Wait();

@@ -41,7 +41,7 @@ namespace ClickShare
 
             // Kill web component if it's a zombie
             try {
-                if (!Utility.IsRunningProcess("clickshare_native"))
+                if (!Utility.IsRunningProcess(nativeProcessName))
                 {
                     Utility.KillProcessByName("ClickShare Web Component");
                     Log.Info("Web component zombie is killed");

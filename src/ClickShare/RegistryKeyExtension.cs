@@ -10,8 +10,7 @@ namespace ClickShare
     {
         public static string GetAmplitudeDeviceID(this RegistryKey registryKey)
         {
-            object value = registryKey.GetValue("Amplitude-DeviceID");
-            var amplitudeDeviceId = value as string;
+            var amplitudeDeviceId = registryKey.GetValue("Amplitude-DeviceID") as string;
             if (amplitudeDeviceId == null)
             {
                 var uuidValue = Guid.NewGuid().ToString("B");

@@ -132,7 +132,6 @@ namespace ClickShare.Helpers
             try
             {
                 string sPath = Path.Combine(updateManager.RootAppDirectory, updateManager.ApplicationName + ".exe");
-                string sArgMinimized = kParameterMinimized;
                 using (var key = OpenRunAtWindowsStartupAlluserRegistryKey())
                 {
                     foreach (var valueName in key.GetValueNames())
@@ -143,7 +142,7 @@ namespace ClickShare.Helpers
                             return bSuccess;
                         }
                     }
-                    key.SetValue(updateManager.ApplicationName, sPath + sArgMinimized);
+                    key.SetValue(updateManager.ApplicationName, sPath + kParameterMinimized);
                     bSuccess = true;
                 }
             }
@@ -157,7 +156,6 @@ namespace ClickShare.Helpers
         public static void CreateRunAtWindowsStartupRegistryKey(this UpdateManager updateManager)
         {
             string sPath = Path.Combine(updateManager.RootAppDirectory, updateManager.ApplicationName + ".exe");
-            string sArgMinimized = kParameterMinimized;
             bool bIsAllusersApp = CheckIsAllusersApp(updateManager);
             try
             {
@@ -165,7 +163,7 @@ namespace ClickShare.Helpers
                 {
                     using (var key = OpenRunAtWindowsStartupAlluserRegistryKey())
                     {
-                        key.SetValue(updateManager.ApplicationName, sPath + sArgMinimized);
+                        key.SetValue(updateManager.ApplicationName, sPath + kParameterMinimized);
                     }
                 }
                 else
@@ -173,7 +171,7 @@ namespace ClickShare.Helpers
                     using (var key = OpenRunAtWindowsStartupRegistryKey())
                     {
                         // Always overwrite
-                        key.SetValue(updateManager.ApplicationName, sPath + sArgMinimized);
+                        key.SetValue(updateManager.ApplicationName, sPath + kParameterMinimized);
                     }
                 }
             }
@@ -362,7 +360,7 @@ namespace ClickShare.Helpers
                 {
                     if (key != null)
                     {
-                        modeUserApp = (UserMode)key.GetValue("UserAppMode", (int)(UserMode.Unknown));
+                        modeUserApp = (UserMode)key.GetValue("UserAppMode", (int)UserMode.Unknown);
                     }
                 }
             }
@@ -375,8 +373,8 @@ namespace ClickShare.Helpers
                     {
                         if (key != null)
                         {
-                            string readAllusers = key?.GetValue("ALLUSERS", "") as string;
-                            string readTargetDir = key?.GetValue("TARGETDIR", "") as string;
+                            string readAllusers = key.GetValue("ALLUSERS", "") as string;
+                            string readTargetDir = key.GetValue("TARGETDIR", "") as string;
                             if (readTargetDir.Length < updateManager.RootAppDirectory.Length)
                             {
                                 string rootTargetDir = updateManager.RootAppDirectory.Substring(0, readTargetDir.Length);
@@ -757,7 +755,7 @@ namespace ClickShare.Helpers
         // Since the shortcuts are written one after another, an error state may occur if one is successful but the subsequent one fails.
         public static void CreateShortcutForClickShareClient(this UpdateManager updateManager, string exeName, bool updateOnly)
         {
-            foreach(ShortcutLocation shortcutLocation in (ShortcutLocation[])Enum.GetValues(typeof(ShortcutLocation)))
+            foreach(ShortcutLocation shortcutLocation in Enum.GetValues(typeof(ShortcutLocation)))
             {
                 if (shortcutLocation == ShortcutLocation.Desktop)
                 {
